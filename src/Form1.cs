@@ -51,7 +51,7 @@ namespace CallBackMode
         {
             base.OnLoad(e);
             StringBuilder name = new StringBuilder(256);
-            for (int i = 0; i < EnumVideoDevices() && GetFriendlyName(GetDeviceFromIndex(i), name); i++)
+            for (int i = 0, count = EnumVideoDevices(); i < count && GetFriendlyName(GetDeviceFromIndex(i), name); i++)
             {
                 cameraBox.Items.Add(name.ToString());
             }

@@ -1,6 +1,6 @@
-/* Stand-in, off Windows, for the camera SDK's library cysuvclib.dll and its camera (a device):
-   two simulated cameras that render a moving pattern about 30 times a second. A recording is
-   the raw frames: it is no encoder. CysLibInit, the SDK's licence check, refuses every serial;
+/* Stand-in, off Windows, for the camera SDK's library cysuvclib.dll and its camera: two
+   simulated cameras that render a moving pattern at about 30 fps. A recording is the raw
+   frames: it is no encoder. CysLibInit, the SDK's licence check, refuses every serial;
    only a test's own call to CysStubLicense(1) lets it pass. While refused, there is no camera. */
 #include <pthread.h>
 #include <stdio.h>

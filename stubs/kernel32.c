@@ -1,5 +1,5 @@
-/* Stand-in, off Windows, for the one Kernel32.dll call that the program makes:
-   GetPrivateProfileStringW, reading the INI file for real. */
+/* Stand-in, off Windows, for the one Kernel32.dll call made: GetPrivateProfileStringW,
+   reading the INI file for real. */
 #include <ctype.h>
 #include <stdio.h>
 #include <strings.h>
@@ -11,8 +11,8 @@ int GetPrivateProfileStringW(const wchar16 *section, const wchar16 *key, const w
     char want[2][256], line[4096], name[256], text[4096];
     int inSection = 0, n;
     FILE *f = fopen(to_path(path, line, sizeof line), "r");
-    to_path(section, want[0], 256);
-    to_path(key, want[1], 256);
+    to_utf8(section, want[0], 256);
+    to_utf8(key, want[1], 256);
     while (f && fgets(line, sizeof line, f))
     {
         text[0] = 0;

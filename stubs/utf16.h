@@ -21,15 +21,21 @@ static int to_utf16(const char *s, wchar16 *out, int size)
     return n;
 }
 
-/* a UTF-16 path to UTF-8, with '\' as a folder separator, as on Windows */
-static char *to_path(const wchar16 *w, char *out, size_t size)
+/* UTF-16 to UTF-8, cut to size - 1 bytes */
+static char *to_utf8(const wchar16 *w, char *out, size_t size)
 {
     size_t n = 0;
-    char *c;
     while (w[n])
         n++;
     out[convert("UTF-8", "UTF-16LE", (char *)w, n * 2, out, size - 1)] = 0;
-    for (c = out; (c = strchr(c, '\\')); )
+    return out;
+}
+
+/* a path, with '\' as a folder separator, as on Windows */
+static char *to_path(const wchar16 *w, char *out, size_t size)
+{
+    char *c;
+    for (c = to_utf8(w, out, size); (c = strchr(c, '\\')); )
         *c = '/';
     return out;
 }
