@@ -48,7 +48,7 @@ namespace CallBackMode
         public static extern bool CallPreviewMediaTypePage(IntPtr pCam, IntPtr hwndParent, bool startstreaming);
         [DllImport("cysuvclib.dll", EntryPoint = "CysGetDefaultPropty", CharSet = CharSet.Unicode)]
         public static extern bool GetDefaultPropty(IntPtr pCam, int type, int index, ref int pmin, ref int pmax, 
-                                                      ref int pstep, ref int pdefaultVal, ref int pdefaultFalg);
+                                                      ref int pstep, ref int pdefaultVal, ref int pdefaultFlag);
         [DllImport("cysuvclib.dll", EntryPoint = "CysGetProperty", CharSet = CharSet.Unicode)]
         public static extern bool GetProperty(IntPtr pCam, int type, int index, ref int pval, ref int pflag);
         [DllImport("cysuvclib.dll", EntryPoint = "CysSetProperty", CharSet = CharSet.Unicode)]
